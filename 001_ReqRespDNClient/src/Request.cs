@@ -57,7 +57,7 @@ namespace ReqRespDNClient
 				bFirstException = false;
 				try
 				{
-					RecordErrMsg("CurrentDomain_UnhandledException", e.ToString());
+					RecordErrMsg("CurrentDomain_UnhandledException", e.ExceptionObject.ToString());
 				}
 				catch (Exception) {}
 			} 
