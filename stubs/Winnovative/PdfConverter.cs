@@ -136,6 +136,7 @@ namespace Winnovative.WnvHtmlConvert
                 foreach (var title in new[] { PdfHeaderOptions.HeaderText, PdfHeaderOptions.HeaderSubtitleText })
                 {
                     y -= Leading;
+                    // Left, Center and Right move the text by none, half and all of the free width.
                     int align = (int)PdfHeaderOptions.HeaderTextAlign;
                     Text(page, left + (right - left - TextWidth(title)) * align / 2, y, title);
                 }
