@@ -95,9 +95,9 @@ namespace Winnovative.WnvHtmlConvert
                 bottom += 3 * Leading;
             }
 
-            var pages = new List<StringBuilder>();
+            var pages = new List<StringBuilder> { new StringBuilder() };
             var outline = new List<string>();
-            int y = bottom;
+            int y = StartPage(pages[0], 1, left, right, top, options.BottomMargin);
             foreach (var block in blocks)
             {
                 bool bookmarked = PdfBookmarkOptions.TagNames != null && Array.Exists(PdfBookmarkOptions.TagNames,
@@ -117,11 +117,6 @@ namespace Winnovative.WnvHtmlConvert
                     }
                     Text(pages[pages.Count - 1], left, y, line);
                 }
-            }
-            if (pages.Count == 0)
-            {
-                pages.Add(new StringBuilder());
-                StartPage(pages[0], 1, left, right, top, options.BottomMargin);
             }
             File.WriteAllBytes(pdfFile, Encoding.GetEncoding(28591).GetBytes(Document(pages, outline, width, height)));
         }
