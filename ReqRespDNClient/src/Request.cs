@@ -41,8 +41,6 @@ namespace ReqRespDNClient
 				bFirstException = false;
 				try
 				{
-					StringBuilder sb = new StringBuilder();
-					sb.AppendFormat("Exception: Msg={0}, Source={1}, Stack={2}", t.Exception.Message, t.Exception.Source, t.Exception.StackTrace);
 					RecordErrMsg("ThreadExceptionHandler", t.Exception.ToString());
 				}
 				catch (Exception) {}
@@ -73,7 +71,7 @@ namespace ReqRespDNClient
 				return false;
 			}
 			// ushort cannot exceed 65535, so only zero is rejected in practice.
-			if(sPort == 0 || sPort > 65535)
+			if(sPort == 0 || sPort > ushort.MaxValue)
 			{
 				RecordErrMsg(string.Format("SendRequest[{0}:{1}]", caller, requestID), "Port not set");
 				return false;
@@ -114,7 +112,7 @@ namespace ReqRespDNClient
 						request.CookieContainer.Add(cookieContainer.GetCookies(cookieUri));
 					}
 
-					request.UserAgent = string.Format("Mozilla/4.0 (compatible; MSIE+6.0; PA_ReqRespDN)");
+					request.UserAgent = "Mozilla/4.0 (compatible; MSIE+6.0; PA_ReqRespDN)";
 					request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
 					request.KeepAlive = false;
 					request.Timeout = 30000;
@@ -163,7 +161,7 @@ namespace ReqRespDNClient
 							returnedData = result.Substring(crIdx + 1, result.Length -(crIdx + 1));
 							// Codes with the high bit set are server-side failures; they are
 							// logged but the call still returns true because a status was read.
-							if(retCode >= ((uint) 0x80000000))
+							if(retCode >= 0x80000000)
 							{
 								RecordErrMsg(string.Format("SendRequest[{0}:{1}]", caller, requestID), string.Format("HTTPRequest failed with code {2}.  Payload=[{0}].  RetData=[{1}]", xmlPayload, returnedData, retCode));
 							}
@@ -208,10 +206,9 @@ namespace ReqRespDNClient
 			  System.Security.Cryptography.X509Certificates.X509Chain chain,
 			  System.Net.Security.SslPolicyErrors sslPolicyErrors)
 		{
-			System.Net.Security.SslPolicyErrors errs = sslPolicyErrors;
 			// Any certificate policy error rejects the connection; it is printed only to the
 			// console.
-			if(errs == System.Net.Security.SslPolicyErrors.None)
+			if(sslPolicyErrors == System.Net.Security.SslPolicyErrors.None)
 			{
 		        return true;
 			}
