@@ -137,10 +137,10 @@ namespace MakePdfApp
 
                 // The page's own URI is used as the base URL, so relative links and resources
                 // resolve next to the HTML file.
-                string footerBaseUrl = url.AbsoluteUri;
+                string baseUrl = url.AbsoluteUri;
 
                 // convert the HTML document at the URL to a PDF file
-                pdfConverter.SavePdfFromUrlToFile(url.AbsoluteUri, pdf_path, footerBaseUrl);
+                pdfConverter.SavePdfFromUrlToFile(url.AbsoluteUri, pdf_path, baseUrl);
             }
             catch (Exception exc)
             {

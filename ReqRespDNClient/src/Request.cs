@@ -235,9 +235,9 @@ namespace ReqRespDNClient
 				{
 					try
 					{
-						char[] arch = {'"'};
+						char[] quoteChars = {'"'};
 						// Surrounding quotes are trimmed so a path given with quotes still opens.
-						sLogFilePath = sLogFilePath.Trim(arch);
+						sLogFilePath = sLogFilePath.Trim(quoteChars);
 						FileInfo fInfo = new FileInfo(sLogFilePath);
 						// Past about 8 MB the log is deleted and started over rather than rotated;
 						// when the file does not exist, Length throws and the catch skips the
